@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ZenteDor
+{
+    public partial class App : Application
+    {
+    }
+}
