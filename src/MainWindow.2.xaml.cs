@@ -20,7 +20,46 @@ namespace ZenteDor
 {
     public partial class MainWindow : Window
     {
+        private const string AppDataFolderName = "FluxBrowser";
+        private const string FluxHomeHost = "flux.home";
+        private const string FluxHomeUrl = "https://flux.home/index.html";
+        private const string SearchUrl = "https://search.brave.com/search?q=";
+        private const string FluxIconFileName = "FluxBrowser.ico";
+        private const double StandardTabWidth = 220;
+
+        private static readonly SolidColorBrush ActiveTabBackground = CreateBrush(13, 42, 68);
+        private static readonly SolidColorBrush ActiveTabBorder = CreateBrush(134, 244, 255);
+        private static readonly SolidColorBrush ActiveTabForeground = CreateBrush(255, 255, 255);
+        private static readonly SolidColorBrush InactiveTabBackground = CreateBrush(8, 12, 28);
+        private static readonly SolidColorBrush InactiveTabBorder = CreateBrush(49, 92, 134);
+        private static readonly SolidColorBrush InactiveTabForeground = CreateBrush(189, 238, 255);
+
         private readonly List<BrowserTab> _tabs = new List<BrowserTab>();
+        private readonly string _startupAddress;
+        private readonly CoreWebView2Environment _sharedWebViewEnvironment;
+        private readonly bool _inheritedUBlockLiteActive;
+        private CoreWebView2Environment _webViewEnvironment;
+        private bool _isUBlockLiteActive;
+        private BrowserTab _activeTab;
+        private bool _isCreatingTab;
+        private BrowserTab _draggingTab;
+        private BrowserTab _pendingDragTab;
+        private System.Windows.Point _tabDragStartPoint;
+        private double _dragPointerOffsetWithinTab;
+        private Button _dragCaptureButton;
+        private TranslateTransform _draggingTabTransform;
+        private bool _isDraggingOutsideTabStrip;
+        private Popup _tearOffPreview;
+        private Popup _bookmarksPopup;
+        private Popup _settingsPopup;
+        private bool _hasCompletedDownloadWaiting;
+        private bool _isReadingAloud;
+        private int _readAloudRunId;
+        private object _speechVoice;
+        private bool _isFluxFullScreenActive;
+        private bool _isWebContentFullScreenActive;
+        private WindowStyle _windowStyleBeforeFullScreen;
+        private WindowState _windowStateBeforeFullScreen;
         private readonly List<BookmarkItem> _bookmarks = new List<BookmarkItem>();
         /// <summary>
         /// Requests to any of these domains are treated as ads or trackers.
@@ -144,6 +183,12 @@ namespace ZenteDor
                 // The app can still run without the custom icon if the file or icon resource is missing.
             }
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+        private static extern IntPtr LoadImage(IntPtr instanceHandle, string name, uint type, int width, int height, uint loadFlags);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
+        private static extern bool DestroyIcon(IntPtr iconHandle);
 
         private string FindFluxBrowserIconFile()
         {

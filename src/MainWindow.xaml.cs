@@ -15,6 +15,14 @@ namespace ZenteDor;
 
 public partial class MainWindow : Window
 {
+    // The artwork itself is not part of this source, so a 1x1 transparent WebP stands in for it.
+    private const string FluxHomeArtworkWebpBase64 = "UklGRhoAAABXRUJQVlA4TA0AAAAvAAAAEAcQERGIiP4HAA==";
+
+    private static readonly object FluxHomeArtworkFileLock = new object();
+    private static readonly ConditionalWeakTable<Microsoft.Web.WebView2.Wpf.WebView2, FluxHomeArtworkHookMarker> FluxHomeArtworkHookedViews =
+        new ConditionalWeakTable<Microsoft.Web.WebView2.Wpf.WebView2, FluxHomeArtworkHookMarker>();
+    private static bool _fluxHomeArtworkFilePrepared;
+
     static MainWindow()
     {
         // A class handler in the static constructor covers every WebView2 in the process,
