@@ -142,7 +142,7 @@ namespace ZenteDor
             while (movedInsideTabStrip);
         }
 
-        private void EndNaturalTabDrag(bool animateSettle = true, bool restoreTabInStrip = true)
+        private void EndNaturalTabDrag(bool animateReturn = true, bool cancelled = true)
         {
             // Drag state is copied into locals and cleared first, so handlers raised by releasing
             // capture see no active drag and do not reenter.
@@ -173,7 +173,7 @@ namespace ZenteDor
 
             // A tab that was shrunk or restyled while outside the strip is given its slot size
             // back before settling, so the animation targets the right layout.
-            if (restoreTabInStrip && wasDraggingOutsideTabStrip)
+            if (cancelled && wasDraggingOutsideTabStrip)
             {
                 draggedTab.TabBorder.Width = StandardTabWidth;
                 draggedTab.TabBorder.Margin = new Thickness(0, 0, 5, 0);
@@ -183,11 +183,11 @@ namespace ZenteDor
 
             // Without animation the transform is reset at once. Opacity and z-order are restored
             // only when the tab stays in the strip.
-            if (!animateSettle)
+            if (!animateReturn)
             {
                 draggedTab.TabBorder.RenderTransform = Transform.Identity;
 
-                if (restoreTabInStrip)
+                if (cancelled)
                 {
                     draggedTab.TabBorder.Opacity = 1;
                     Panel.SetZIndex(draggedTab.TabBorder, 0);
