@@ -304,6 +304,55 @@ namespace ZenteDor
             }
         }
 
+        private void ToggleFluxFullScreen()
+        {
+            _isFluxFullScreenActive = !_isFluxFullScreenActive;
+            ApplyFullScreenLayout();
+        }
+
+        private void ExitFluxFullScreen()
+        {
+            _isFluxFullScreenActive = false;
+            ApplyFullScreenLayout();
+        }
+
+        /// <summary>
+        /// The window is full screen while either the app's own full screen or a page's full
+        /// screen element is active, and returns to its earlier style and state once both end.
+        /// </summary>
+        private void ApplyFullScreenLayout()
+        {
+            var isFullScreen = _isFluxFullScreenActive || _isWebContentFullScreenActive;
+            // The status bar's visibility tells whether the layout is already full screen, so
+            // the window's own style and state are saved only on the way in.
+            var isLayoutFullScreen = StatusBarRow.Visibility == Visibility.Collapsed;
+            if (isFullScreen == isLayoutFullScreen)
+            {
+                return;
+            }
+
+            var barVisibility = isFullScreen ? Visibility.Collapsed : Visibility.Visible;
+            TabStripRow.Visibility = barVisibility;
+            ToolbarRow.Visibility = barVisibility;
+            StatusBarRow.Visibility = barVisibility;
+
+            if (isFullScreen)
+            {
+                _windowStyleBeforeFullScreen = WindowStyle;
+                _windowStateBeforeFullScreen = WindowState;
+                WindowStyle = WindowStyle.None;
+                // A window that is already maximized is restored first, because only a maximize
+                // made without a frame covers the taskbar.
+                WindowState = WindowState.Normal;
+                WindowState = WindowState.Maximized;
+            }
+            else
+            {
+                WindowStyle = _windowStyleBeforeFullScreen;
+                WindowState = _windowStateBeforeFullScreen;
+            }
+        }
+
         private bool HasAnotherFluxWindow()
         {
             foreach (Window window in System.Windows.Application.Current.Windows)
