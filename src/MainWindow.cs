@@ -9,7 +9,10 @@ namespace ZenteDor
 {
     public partial class MainWindow
     {
-        private UIElement BuildBookmarksPopupContent()
+        /// <summary>
+        /// The bookmarks popup's panel, whose look the settings popup shares.
+        /// </summary>
+        private Border CreateBookmarkPopupPanel()
         {
             Border panel = new Border();
             panel.MinWidth = 560;
@@ -27,6 +30,12 @@ namespace ZenteDor
                 Opacity = 0.65
             };
 
+            return panel;
+        }
+
+        private UIElement BuildBookmarksPopupContent()
+        {
+            Border panel = CreateBookmarkPopupPanel();
             StackPanel stack = new StackPanel();
 
             string activeAddress = GetActivePageAddressForBookmark();
