@@ -613,6 +613,155 @@ namespace ZenteDor
             };
         }
 
+        private void ConfigureRequestBlocking(BrowserTab tab)
+        {
+            if (tab.View.CoreWebView2 == null)
+            {
+                return;
+            }
+
+            tab.View.CoreWebView2.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
+
+            tab.View.CoreWebView2.WebResourceRequested += (requestSender, requestArgs) =>
+            {
+                if (!IsBlockedRequest(requestArgs.Request.Uri))
+                {
+                    return;
+                }
+
+                requestArgs.Response = tab.View.CoreWebView2.Environment.CreateWebResourceResponse(null, 403, "Blocked", string.Empty);
+                tab.BlockedRequestCount++;
+
+                if (tab == _activeTab)
+                {
+                    DisplayTabStatus(tab);
+                }
+            };
+        }
+
+        /// <summary>
+        /// A host matches a blocked domain itself or any of its subdomains, so ads.g.doubleclick.net
+        /// is blocked but notdoubleclick.net is not. Letter case is ignored throughout.
+        /// </summary>
+        private bool IsBlockedRequest(string address)
+        {
+            string host = Uri.TryCreate(address, UriKind.Absolute, out Uri uri) ? uri.Host : string.Empty;
+
+            return _blockedDomains.Any(domain =>
+                       host.Equals(domain, StringComparison.OrdinalIgnoreCase) ||
+                       host.EndsWith("." + domain, StringComparison.OrdinalIgnoreCase)) ||
+                   _blockedUrlContains.Any(part => address.Contains(part, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private void SetUpBrowserEvents(BrowserTab tab)
+        {
+            if (tab.View.CoreWebView2 == null)
+            {
+                return;
+            }
+
+            CoreWebView2 core = tab.View.CoreWebView2;
+
+            core.NavigationStarting += (navigationSender, navigationArgs) =>
+            {
+                SetTabStatus(tab, "Loading...");
+            };
+
+            core.SourceChanged += (sourceSender, sourceArgs) =>
+            {
+                // The flag follows the source, so a link off the home page, Back to it, or a home
+                // bookmark all leave it right.
+                tab.IsFluxHomePageVisible = IsFluxHomeAddress(core.Source);
+
+                if (tab == _activeTab)
+                {
+                    AddressBar.Text = tab.IsFluxHomePageVisible ? string.Empty : core.Source;
+                    UpdateBookmarksButtonAppearance();
+                    UpdateNavigationButtons();
+                }
+
+                UpdateTabTitle(tab);
+
+                // A video site that moves to the next video within the same document raises no
+                // NavigationCompleted, so the video defaults are applied here instead.
+                if (!sourceArgs.IsNewDocument)
+                {
+                    _ = ApplyYouTubeDefaultsAsync(tab);
+                }
+            };
+
+            core.DocumentTitleChanged += (titleSender, titleArgs) =>
+            {
+                UpdateTabTitle(tab);
+            };
+
+            core.HistoryChanged += (historySender, historyArgs) =>
+            {
+                if (tab == _activeTab)
+                {
+                    UpdateNavigationButtons();
+                }
+            };
+
+            core.ContainsFullScreenElementChanged += (fullScreenSender, fullScreenArgs) =>
+            {
+                _isWebContentFullScreenActive = core.ContainsFullScreenElement;
+                ApplyFullScreenLayout();
+            };
+
+            core.NavigationCompleted += (completedSender, completedArgs) =>
+            {
+                UpdateTabTitle(tab);
+
+                // A cancelled navigation was replaced by a newer one or by a download, whose own
+                // status is left in place.
+                if (completedArgs.IsSuccess)
+                {
+                    SetTabStatus(tab, "Ready");
+                }
+                else if (completedArgs.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
+                {
+                    SetTabStatus(tab, "Page could not be loaded: " + completedArgs.WebErrorStatus);
+                }
+
+                _ = ApplyYouTubeDefaultsAsync(tab);
+
+                // The Boost button still shows the tab's level, but the new page starts with no
+                // boost, so the level is applied again.
+                if (tab.VolumeBoostLevel > 1)
+                {
+                    _ = ApplyVolumeBoostAsync(tab);
+                }
+            };
+        }
+
+        /// <summary>
+        /// Runs the video defaults once for each video address the tab shows.
+        /// </summary>
+        private async Task ApplyYouTubeDefaultsAsync(BrowserTab tab)
+        {
+            try
+            {
+                string address = tab.View.CoreWebView2.Source;
+
+                if (!Uri.TryCreate(address, UriKind.Absolute, out Uri uri) ||
+                    !(uri.Host.Equals("youtube.com", StringComparison.OrdinalIgnoreCase) ||
+                      uri.Host.EndsWith(".youtube.com", StringComparison.OrdinalIgnoreCase)) ||
+                    uri.AbsolutePath != "/watch" ||
+                    address == tab.YouTubeDefaultsAddress)
+                {
+                    return;
+                }
+
+                tab.YouTubeDefaultsAddress = address;
+                await tab.View.CoreWebView2.ExecuteScriptAsync(BuildYouTubeDefaultsScript());
+            }
+            catch
+            {
+                // The defaults are a convenience; a page that rejects the script keeps its own.
+            }
+        }
+
         private void HandleDownloadStarting(BrowserTab tab, CoreWebView2DownloadStartingEventArgs downloadArgs)
         {
             try
