@@ -998,6 +998,34 @@ namespace ZenteDor
             }
         }
 
+        private void DownloadsButton_Click(object sender, RoutedEventArgs e)
+        {
+            // Opening the folder is how the user sees the finished download, so the mark is
+            // cleared first.
+            if (_hasCompletedDownloadWaiting)
+            {
+                ClearDownloadCompleteStatusIfNeeded();
+                ResetDownloadsButtonAppearance();
+            }
+
+            try
+            {
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                {
+                    FileName = GetWindowsDownloadsFolder(),
+                    UseShellExecute = true
+                });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    ex.Message,
+                    "Flux Browser downloads error",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+            }
+        }
+
         /// <summary>
         /// Units step by 1024. Example: 1,572,864 bytes → 1536 KB → "1.5 MB".
         /// </summary>
