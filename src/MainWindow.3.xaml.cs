@@ -1100,5 +1100,39 @@ namespace ZenteDor
             _bookmarksPopup.Child = null;
             _bookmarksPopup = null;
         }
+
+        private void SettingsButton_Click(object sender, RoutedEventArgs e)
+        {
+            // A click while the popup is open closes it, as the bookmarks button does.
+            if (_settingsPopup != null && _settingsPopup.IsOpen)
+            {
+                _settingsPopup.IsOpen = false;
+                return;
+            }
+
+            // The rows are read-only: the Boost and Zoom buttons are where the values change.
+            StackPanel stack = new StackPanel();
+            stack.Children.Add(CreateBookmarkPopupRow("Volume boost: " + GetCurrentBoostStatusText(), false, null));
+            stack.Children.Add(CreateBookmarkPopupRow("Page zoom: " + GetCurrentZoomStatusText(), false, null));
+
+            Border panel = CreateBookmarkPopupPanel();
+            panel.Child = stack;
+
+            _settingsPopup = new Popup
+            {
+                PlacementTarget = SettingsButton,
+                Placement = PlacementMode.Bottom,
+                AllowsTransparency = true,
+                StaysOpen = false,
+                Child = panel
+            };
+
+            _settingsPopup.Closed += (popupSender, popupArgs) =>
+            {
+                _settingsPopup = null;
+            };
+
+            _settingsPopup.IsOpen = true;
+        }
     }
 }
