@@ -349,6 +349,9 @@ namespace ZenteDor
             else
             {
                 WindowStyle = _windowStyleBeforeFullScreen;
+                // Restoring first lets a window that was maximized before fit the work area again,
+                // now with its frame.
+                WindowState = WindowState.Normal;
                 WindowState = _windowStateBeforeFullScreen;
             }
         }
