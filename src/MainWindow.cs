@@ -589,7 +589,7 @@ namespace ZenteDor
                 media.__fluxVolumeBoostGainNode = gain;
             }
 
-            media.__fluxVolumeBoostGainNode.gain.value = boostLevel;
+            media.__fluxVolumeBoostGainNode.gain.value = window.__fluxVolumeBoost.level;
         } catch (mediaError) {
         }
     }
