@@ -1095,9 +1095,11 @@ namespace ZenteDor
                 return;
             }
 
-            // Closing raises Closed. The null guard there keeps that handler from clearing twice.
-            _bookmarksPopup.IsOpen = false;
-            _bookmarksPopup.Child = null;
+            // Closing raises Closed at once, and that handler clears the field, so the popup is
+            // held in a local for the lines after it.
+            Popup popup = _bookmarksPopup;
+            popup.IsOpen = false;
+            popup.Child = null;
             _bookmarksPopup = null;
         }
 
