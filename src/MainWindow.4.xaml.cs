@@ -586,8 +586,8 @@ namespace ZenteDor
                 return null;
             }
 
-            // Input such as "localhost:8080" reaches the scheme check first. It is treated as a
-            // scheme named "localhost" and blocked.
+            // Input such as "example.com:8080" passes the scheme check as a host and port, and
+            // opens here. "localhost:8080" has no dot, so it is searched for, as "localhost" is.
             if (input.Contains(".") && !input.Contains(" "))
             {
                 return "https://" + input;
@@ -600,13 +600,22 @@ namespace ZenteDor
         /// <summary>
         /// Treats the text before the first colon as a URI scheme if it is non-empty and made only
         /// of letters, digits, '+', '-' or '.'. A leading colon, a space, or any other character
-        /// means the input is not a scheme.
+        /// means the input is not a scheme, and so does a port number after the colon.
         /// </summary>
         private bool LooksLikeBlockedProtocol(string input)
         {
             var colonIndex = input.IndexOf(':');
 
             if (colonIndex <= 0)
+            {
+                return false;
+            }
+
+            // Digits from the colon to the end, a '/', '?' or '#' are a port, as in
+            // "192.168.1.1:8080/admin", so the text before the colon is a host.
+            var possiblePort = input.Substring(colonIndex + 1).Split('/', '?', '#')[0];
+
+            if (possiblePort.Length > 0 && possiblePort.All(char.IsAsciiDigit))
             {
                 return false;
             }
