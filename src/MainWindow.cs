@@ -411,10 +411,6 @@ namespace ZenteDor
         {
             string cleanText = string.IsNullOrWhiteSpace(text) ? "Bookmark" : text.Trim();
 
-            // Underscores are doubled before the length check, so they count toward the
-            // 58-character limit.
-            cleanText = cleanText.Replace("_", "__");
-
             // A title longer than 58 characters keeps its first 55 and gains "...". For example, a
             // 70-character title becomes 55 + 3 = 58 characters.
             if (cleanText.Length > 58)
