@@ -61,6 +61,7 @@ namespace ZenteDor
         private WindowStyle _windowStyleBeforeFullScreen;
         private WindowState _windowStateBeforeFullScreen;
         private readonly List<BookmarkItem> _bookmarks = new List<BookmarkItem>();
+        private bool _bookmarksLoadFailed;
         /// <summary>
         /// Requests to any of these domains are treated as ads or trackers.
         /// </summary>

@@ -354,6 +354,14 @@ namespace ZenteDor
                 }
 
                 string json = System.IO.File.ReadAllText(filePath);
+
+                // A blank file holds no bookmarks, so it loads as empty, as a missing one does,
+                // rather than as a failure.
+                if (string.IsNullOrWhiteSpace(json))
+                {
+                    return;
+                }
+
                 List<BookmarkItem> loaded = System.Text.Json.JsonSerializer.Deserialize<List<BookmarkItem>>(json);
 
                 if (loaded == null)
@@ -374,11 +382,18 @@ namespace ZenteDor
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 // Any read or parse failure discards everything, including entries already added
-                // during this load. The list is never left partly loaded.
+                // during this load. The list is never left partly loaded. The failure is shown,
+                // and the file is marked so that no later save overwrites the bookmarks in it.
                 _bookmarks.Clear();
+                _bookmarksLoadFailed = true;
+                MessageBox.Show(
+                    "The saved bookmarks could not be loaded: " + ex.Message,
+                    "Flux Browser bookmarks error",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
             }
         }
 
@@ -387,6 +402,13 @@ namespace ZenteDor
             try
             {
                 string filePath = GetBookmarksFilePath();
+
+                // A file that failed to load still holds its bookmarks, so it is left as it is and
+                // the save is reported as failed.
+                if (_bookmarksLoadFailed)
+                {
+                    throw new InvalidOperationException("The bookmarks file could not be loaded at start, so it was not overwritten.");
+                }
 
                 System.Text.Json.JsonSerializerOptions options = new System.Text.Json.JsonSerializerOptions();
                 options.WriteIndented = true;
